@@ -1,0 +1,8 @@
+namespace DriverPilot.Core.Models;
+
+public enum CandidateSource
+{
+    WindowsUpdate,
+    VendorPlugin,
+    LocalInf
+}

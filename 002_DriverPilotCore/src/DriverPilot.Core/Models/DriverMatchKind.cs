@@ -1,0 +1,8 @@
+namespace DriverPilot.Core.Models;
+
+public enum DriverMatchKind
+{
+    None,
+    HardwareId,
+    CompatibleId
+}

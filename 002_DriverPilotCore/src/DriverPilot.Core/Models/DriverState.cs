@@ -1,0 +1,11 @@
+namespace DriverPilot.Core.Models;
+
+public enum DriverState
+{
+    Unknown,
+    OK,
+    UpdateAvailable,
+    Missing,
+    Risk,
+    Manual
+}
