@@ -214,7 +214,7 @@ public partial class MainWindow : Window
         }
 
         var officialItems = sourcePlan.Items
-            .Where(item => item.Candidate.Source == CandidateSource.MicrosoftUpdateCatalog)
+            .Where(item => item.Candidate.Source == CandidateSource.WindowsUpdate)
             .ToArray();
         if (officialItems.Length == 0)
         {
@@ -238,8 +238,8 @@ public partial class MainWindow : Window
             return;
         }
 
-        var officialCount = plan.Items.Count(item => item.Candidate.Source == CandidateSource.MicrosoftUpdateCatalog);
-        var localCount = plan.Items.Count(item => item.Candidate.Source == CandidateSource.LocalDriverPackage);
+        var officialCount = plan.Items.Count(item => item.Candidate.Source == CandidateSource.WindowsUpdate);
+        var localCount = plan.Items.Count(item => item.Candidate.Source == CandidateSource.LocalInf);
         var confirm = MessageBox.Show(this,
             $"准备安装/更新 {plan.Items.Count} 个驱动：官方更新 {officialCount} 个，本地驱动包 {localCount} 个。\n\n程序会先备份当前第三方驱动，并触发 Windows 管理员权限确认。本地 INF 会在安装服务中做签名校验，校验失败会自动拒绝安装。安装期间请不要关闭电脑。",
             confirmationTitle,
@@ -338,7 +338,7 @@ public partial class MainWindow : Window
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         var currentItems = _currentInstallPlan?.Items ?? Array.Empty<InstallPlanItem>();
         var combinedItems = currentItems
-            .Where(item => item.Candidate.Source != CandidateSource.LocalDriverPackage ||
+            .Where(item => item.Candidate.Source != CandidateSource.LocalInf ||
                            !importedPaths.Contains(item.Candidate.PackagePath))
             .Concat(localItems)
             .ToArray();
@@ -541,8 +541,8 @@ public partial class MainWindow : Window
         {
             1 => filtered.Where(row => row.Assessment.State == DriverState.UpdateAvailable),
             2 => filtered.Where(row => row.Assessment.State is DriverState.Missing or DriverState.Risk),
-            3 => filtered.Where(row => row.Assessment.State == DriverState.Healthy),
-            4 => filtered.Where(row => row.Assessment.State == DriverState.VendorManualRequired),
+            3 => filtered.Where(row => row.Assessment.State == DriverState.OK),
+            4 => filtered.Where(row => row.Assessment.State == DriverState.Manual),
             _ => filtered
         };
         DriverGrid.ItemsSource = filtered.ToArray();
@@ -605,8 +605,8 @@ public partial class MainWindow : Window
             return;
         }
 
-        var officialCount = plan!.Items.Count(item => item.Candidate.Source == CandidateSource.MicrosoftUpdateCatalog);
-        var localCount = plan.Items.Count(item => item.Candidate.Source == CandidateSource.LocalDriverPackage);
+        var officialCount = plan!.Items.Count(item => item.Candidate.Source == CandidateSource.WindowsUpdate);
+        var localCount = plan.Items.Count(item => item.Candidate.Source == CandidateSource.LocalInf);
         PlanStatusText.Text = $"{count} 项";
         PlanSummaryText.Text = $"已生成安装计划：官方更新 {officialCount} 项，本地驱动包 {localCount} 项。安装前会备份驱动，本地包会校验签名。";
     }
@@ -634,7 +634,7 @@ public partial class MainWindow : Window
                 : DriverMatchKind.None;
         var candidate = new DriverCandidate
         {
-            Source = CandidateSource.LocalDriverPackage,
+            Source = CandidateSource.LocalInf,
             Title = Path.GetFileNameWithoutExtension(fullPath),
             Provider = "本地驱动包",
             Manufacturer = device.Manufacturer,
@@ -674,7 +674,7 @@ public partial class MainWindow : Window
         var plan = _currentInstallPlan ?? _lastReport?.InstallPlan;
         var hasPlan = plan is not null;
         var hasInstallableItems = (plan?.Items.Count ?? 0) > 0;
-        var hasOfficialItems = plan?.Items.Any(item => item.Candidate.Source == CandidateSource.MicrosoftUpdateCatalog) == true;
+        var hasOfficialItems = plan?.Items.Any(item => item.Candidate.Source == CandidateSource.WindowsUpdate) == true;
 
         CheckOfficialUpdatesButton.IsEnabled = enabled;
         OfficialInstallButton.IsEnabled = enabled;
@@ -803,11 +803,11 @@ public partial class MainWindow : Window
 
         return assessment.State switch
         {
-            DriverState.Healthy => "正常",
+            DriverState.OK => "正常",
             DriverState.UpdateAvailable => "可更新",
             DriverState.Missing => "缺失",
             DriverState.Risk => "风险",
-            DriverState.VendorManualRequired => "需手动处理",
+            DriverState.Manual => "需手动处理",
             _ => "未知"
         };
     }
@@ -826,7 +826,7 @@ public partial class MainWindow : Window
     private static string FormatPlanCandidate(DriverCandidate candidate)
     {
         var prefix = (candidate.Title + " " + candidate.Version).Trim();
-        if (candidate.Source == CandidateSource.LocalDriverPackage)
+        if (candidate.Source == CandidateSource.LocalInf)
         {
             var file = Path.GetFileName(candidate.PackagePath);
             return string.IsNullOrWhiteSpace(file)
@@ -851,8 +851,8 @@ public partial class MainWindow : Window
     {
         return source switch
         {
-            CandidateSource.MicrosoftUpdateCatalog => "微软官方驱动更新",
-            CandidateSource.LocalDriverPackage => "本地官方驱动包",
+            CandidateSource.WindowsUpdate => "微软官方驱动更新",
+            CandidateSource.LocalInf => "本地官方驱动包",
             CandidateSource.VendorPlugin => "厂商官方插件",
             _ => "未知来源"
         };

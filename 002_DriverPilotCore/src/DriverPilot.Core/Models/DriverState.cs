@@ -6,6 +6,7 @@ public enum DriverState
     OK,
     UpdateAvailable,
     Missing,
+    Broken,
     Risk,
     Manual
 }

@@ -47,7 +47,7 @@ public sealed class WindowsUpdateDriverScanner(IWindowsUpdateAgent agent) : IWin
             Version = update.Version,
             DriverDate = update.DriverDate,
             RequiresReboot = update.RequiresReboot,
-            TrustStatus = DriverTrustStatus.SignatureUnknown
+            TrustStatus = DriverTrustStatus.Trusted
         };
     }
 

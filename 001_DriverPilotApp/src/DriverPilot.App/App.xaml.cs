@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace DriverPilot.App;
+
+public partial class App : Application
+{
+}

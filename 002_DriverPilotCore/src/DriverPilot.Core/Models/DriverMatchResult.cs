@@ -1,0 +1,3 @@
+namespace DriverPilot.Core.Models;
+
+public sealed record DriverMatchResult(DriverCandidate? Candidate, DriverMatchKind MatchKind);

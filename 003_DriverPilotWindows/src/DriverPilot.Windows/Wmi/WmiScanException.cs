@@ -1,0 +1,3 @@
+namespace DriverPilot.Windows.Wmi;
+
+public sealed class WmiScanException(string message, Exception? innerException) : Exception(message, innerException);
