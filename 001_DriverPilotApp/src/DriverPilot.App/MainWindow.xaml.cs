@@ -494,7 +494,7 @@ public partial class MainWindow : Window
         var hardware = report.Hardware ?? new HardwareSnapshot();
         var updateCount = report.Assessments.Count(assessment => assessment.State == DriverState.UpdateAvailable);
         var riskCount = report.Assessments.Count(assessment =>
-            assessment.State is DriverState.Missing or DriverState.Risk);
+            assessment.State is DriverState.Missing or DriverState.Broken or DriverState.Risk);
 
         DeviceCountText.Text = hardware.Devices.Count.ToString();
         UpdateCountText.Text = updateCount.ToString();
@@ -540,7 +540,7 @@ public partial class MainWindow : Window
         filtered = selected switch
         {
             1 => filtered.Where(row => row.Assessment.State == DriverState.UpdateAvailable),
-            2 => filtered.Where(row => row.Assessment.State is DriverState.Missing or DriverState.Risk),
+            2 => filtered.Where(row => row.Assessment.State is DriverState.Missing or DriverState.Broken or DriverState.Risk),
             3 => filtered.Where(row => row.Assessment.State == DriverState.OK),
             4 => filtered.Where(row => row.Assessment.State == DriverState.Manual),
             _ => filtered
@@ -806,6 +806,7 @@ public partial class MainWindow : Window
             DriverState.OK => "正常",
             DriverState.UpdateAvailable => "可更新",
             DriverState.Missing => "缺失",
+            DriverState.Broken => "异常",
             DriverState.Risk => "风险",
             DriverState.Manual => "需手动处理",
             _ => "未知"
