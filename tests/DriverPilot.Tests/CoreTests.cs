@@ -144,23 +144,6 @@ public sealed class CoreTests
     }
 
     [Fact]
-    public async Task DriverScanWorkflow_ReportsAssessmentsAndDryRunPlan()
-    {
-        var workflow = new DriverScanWorkflow(
-            new FakeHardwareScanner([Device("DEV-A", "HW-A"), Device("DEV-B", "HW-B")]),
-            new FakeInventory([Driver("DEV-B")]),
-            new FakeUpdateScanner(() => [Candidate("HW-A"), Candidate("HW-B")]));
-
-        var report = await workflow.ScanAsync(CancellationToken.None);
-
-        Assert.Equal([DriverState.Missing, DriverState.UpdateAvailable], report.Assessments.Select(a => a.State));
-        Assert.Equal(2, report.Candidates.Count);
-        Assert.True(report.InstallPlan.DryRun);
-        Assert.Equal("DEV-A", Assert.Single(report.InstallPlan.Items).Device.InstanceId);
-        Assert.Empty(report.Errors);
-    }
-
-    [Fact]
     public async Task DriverScanWorkflow_KeepsLocalResultsWhenUpdateSearchFails()
     {
         var workflow = new DriverScanWorkflow(

@@ -18,12 +18,7 @@ public sealed class WmiObject
 
     public bool GetBoolean(string name, bool defaultValue)
     {
-        return GetValue(name) switch
-        {
-            bool value => value,
-            string text when bool.TryParse(text, out var parsed) => parsed,
-            _ => defaultValue
-        };
+        return GetValue(name) is bool value ? value : defaultValue;
     }
 
     public int? GetInt32(string name)
