@@ -1,4 +1,6 @@
+using System.Formats.Asn1;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using DriverPilot.Core.Models;
 using DriverPilot.Core.Workflows;
 using DriverPilot.Stubs;
@@ -170,8 +172,15 @@ public sealed class WindowsTests
         var directory = CreateTempDirectory();
         var accepts = new DriverPackageSignatureVerifier(fileSignatureVerifier: new FakeFileVerifier(true));
         var refuses = new DriverPackageSignatureVerifier(fileSignatureVerifier: new FakeFileVerifier(false));
-        var signedInf = WriteInf(directory, "signed.inf", "CatalogFile=signed.cat");
-        File.WriteAllText(Path.Combine(directory, "signed.cat"), "cat");
+        var signedInf = WriteInf(directory, "signed.inf", "CatalogFile=signed.cat\r\n[SourceDisksNames.amd64]\r\n1=%Disk%,,,\\x64\r\n[SourceDisksFiles.amd64]\r\nsigned.sys=1");
+        var driver = Path.Combine(Directory.CreateDirectory(Path.Combine(directory, "x64")).FullName, "signed.sys");
+        var image = new byte[0x200]; // PE32+: optional header at 0x98, checksum at 0xD8, certificate table entry at 0x128
+        "MZ"u8.CopyTo(image);
+        (image[0x3C], image[0x98], image[0x99], image[0x1FF]) = (0x80, 0x0B, 0x02, 1);
+        "PE\0\0"u8.CopyTo(image.AsSpan(0x80));
+        WriteCatalog(Path.Combine(directory, "signed.cat"), SHA256.HashData(File.ReadAllBytes(signedInf)), SHA256.HashData([.. image[..0xD8], .. image[0xDC..0x128], .. image[0x130..]]));
+        image[0xD8] = 7;
+        File.WriteAllBytes(driver, image);
 
         async Task<string> Message(DriverPackageSignatureVerifier verifier, string path) =>
             (await verifier.VerifyPackageAsync(path, CancellationToken.None)).Message;
@@ -184,6 +193,66 @@ public sealed class WindowsTests
         Assert.Equal("未找到有效签名目录文件。 signed.cat：签名无效。", await Message(refuses, signedInf));
         var valid = await accepts.VerifyPackageAsync(signedInf, CancellationToken.None);
         Assert.Equal((true, "Contoso", "目录文件签名有效：signed.cat"), (valid.IsValid, valid.Signer, valid.Message));
+        image[0x1FF] = 2;
+        File.WriteAllBytes(driver, image);
+        Assert.Equal("未找到有效签名目录文件。 signed.cat：目录文件未收录 signed.sys 的哈希，文件可能已被篡改", await Message(accepts, signedInf));
+        File.AppendAllText(signedInf, "DriverVer=01/01/2025,9.9.9.9\r\n");
+        Assert.Equal("未找到有效签名目录文件。 signed.cat：目录文件未收录 signed.inf、signed.sys 的哈希，文件可能已被篡改", await Message(accepts, signedInf));
+    }
+
+    // A catalog as MakeCat writes one: PKCS#7 SignedData around a certificate trust list with one SHA-256 member per digest.
+    private static void WriteCatalog(string path, params byte[][] digests)
+    {
+        var writer = new AsnWriter(AsnEncodingRules.DER);
+        var content = new Asn1Tag(TagClass.ContextSpecific, 0);
+        using (writer.PushSequence())
+        {
+            writer.WriteObjectIdentifier("1.2.840.113549.1.7.2");
+            using var explicitSignedData = writer.PushSequence(content);
+            using var signedData = writer.PushSequence();
+            writer.WriteInteger(1);
+            writer.PushSetOf().Dispose();
+            using var encapsulated = writer.PushSequence();
+            writer.WriteObjectIdentifier("1.3.6.1.4.1.311.10.1");
+            using var explicitTrustList = writer.PushSequence(content);
+            using var trustList = writer.PushSequence();
+            using (writer.PushSequence())
+            {
+                writer.WriteObjectIdentifier("1.3.6.1.4.1.311.12.1.1");
+            }
+
+            writer.WriteUtcTime(DateTimeOffset.UtcNow);
+            using (writer.PushSequence())
+            {
+                writer.WriteObjectIdentifier("1.3.6.1.4.1.311.12.1.2");
+            }
+
+            using var subjects = writer.PushSequence();
+            foreach (var digest in digests)
+            {
+                using var subject = writer.PushSequence();
+                writer.WriteOctetString(System.Text.Encoding.Unicode.GetBytes(Convert.ToHexString(digest)));
+                using var attributes = writer.PushSetOf();
+                using var attribute = writer.PushSequence();
+                writer.WriteObjectIdentifier("1.3.6.1.4.1.311.2.1.4");
+                using var values = writer.PushSetOf();
+                using var indirectData = writer.PushSequence();
+                using (writer.PushSequence())
+                {
+                    writer.WriteObjectIdentifier("1.3.6.1.4.1.311.2.1.15");
+                }
+
+                using var digestInfo = writer.PushSequence();
+                using (writer.PushSequence())
+                {
+                    writer.WriteObjectIdentifier("2.16.840.1.101.3.4.2.1");
+                }
+
+                writer.WriteOctetString(digest);
+            }
+        }
+
+        File.WriteAllBytes(path, writer.Encode());
     }
 
     [Fact]
@@ -191,11 +260,11 @@ public sealed class WindowsTests
     {
         var directory = CreateTempDirectory();
         var inf = Path.Combine(directory, "driver.inf");
-        File.WriteAllText(inf, "; CatalogFile=comment.cat\n[Version]\nCatalogFile = \"b.cat\" ; trailing\nCatalogFile.NTamd64=a.cat\n;CatalogFile=commented.cat\nCatalogFile=\n[Strings]\nCatalogFile=strings.cat\n");
+        File.WriteAllText(inf, "; CatalogFile=comment.cat\n[Version]\nCatalogFile = \"b.cat\" ; trailing\nCatalogFile.NTamd64=a.cat\n;CatalogFile=commented.cat\nCatalogFile=\nCatalogFile.NTx86=/elsewhere/c.cat\n[Strings]\nCatalogFile=strings.cat\n");
 
         var catalogs = new InfCatalogResolver().ResolveCatalogFiles(inf);
 
-        Assert.Equal([Path.Combine(directory, "a.cat"), Path.Combine(directory, "b.cat")], catalogs);
+        Assert.Equal([Path.Combine(directory, "a.cat"), Path.Combine(directory, "b.cat"), Path.Combine(directory, "c.cat")], catalogs);
     }
 
     [Fact]

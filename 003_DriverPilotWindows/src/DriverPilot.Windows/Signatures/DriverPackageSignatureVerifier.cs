@@ -33,6 +33,7 @@ public sealed class DriverPackageSignatureVerifier(
             return Invalid("INF 未声明 CatalogFile，无法确认驱动包签名。");
         }
 
+        string[] packageFiles = [infPath, .. _catalogResolver.ResolvePackageFiles(infPath)];
         List<string> failures = [];
         foreach (var catalogPath in catalogFiles)
         {
@@ -44,7 +45,8 @@ public sealed class DriverPackageSignatureVerifier(
             }
 
             var result = await _fileSignatureVerifier.VerifyFileAsync(catalogPath, cancellationToken).ConfigureAwait(false);
-            if (result.IsValid)
+            var unlisted = result.IsValid ? DriverCatalog.FindUnlistedFiles(catalogPath, packageFiles) : [];
+            if (result.IsValid && unlisted.Count == 0)
             {
                 return new SignatureVerificationResult
                 {
@@ -54,7 +56,7 @@ public sealed class DriverPackageSignatureVerifier(
                 };
             }
 
-            failures.Add($"{Path.GetFileName(catalogPath)}：{result.Message}");
+            failures.Add($"{Path.GetFileName(catalogPath)}：{(unlisted.Count == 0 ? result.Message : $"目录文件未收录 {string.Join("、", unlisted.Select(Path.GetFileName))} 的哈希，文件可能已被篡改")}");
         }
 
         return Invalid("未找到有效签名目录文件。" + (failures.Count == 0 ? string.Empty : " " + string.Join("；", failures)));
