@@ -294,7 +294,7 @@ public partial class MainWindow : Window
                 ScanStatusText.Text = $"安装后复扫完成：设备 {report.Hardware?.Devices.Count ?? 0} 个，候选更新 {report.Candidates.Count} 条。";
             }
         }
-        catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
+        catch (Win32Exception ex) when (ex.NativeErrorCode == 1223)
         {
             InstallProgressText.Text = "用户取消了管理员权限确认，安装未执行。";
             ScanStatusText.Text = InstallProgressText.Text;

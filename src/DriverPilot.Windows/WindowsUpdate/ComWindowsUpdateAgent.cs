@@ -23,12 +23,11 @@ public sealed class ComWindowsUpdateAgent : IWindowsUpdateAgent
                         WindowsUpdateFailureKind.ServiceUnavailable,
                         WindowsUpdateErrorMapper.ToUserMessage(WindowsUpdateFailureKind.ServiceUnavailable));
 
-                var session = Activator.CreateInstance(sessionType)
+                dynamic updateSession = Activator.CreateInstance(sessionType)
                     ?? throw new WindowsUpdateAgentException(
                         WindowsUpdateFailureKind.ServiceUnavailable,
                         WindowsUpdateErrorMapper.ToUserMessage(WindowsUpdateFailureKind.ServiceUnavailable));
 
-                dynamic updateSession = session;
                 dynamic searcher = updateSession.CreateUpdateSearcher();
                 dynamic result = searcher.Search(criteria);
 
@@ -83,7 +82,7 @@ public sealed class ComWindowsUpdateAgent : IWindowsUpdateAgent
     {
         try
         {
-            return (string?)Convert.ToString(update.Identity.UpdateID, CultureInfo.InvariantCulture) ?? string.Empty;
+            return Convert.ToString(update.Identity.UpdateID, CultureInfo.InvariantCulture) ?? string.Empty;
         }
         catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException)
         {
@@ -110,7 +109,7 @@ public sealed class ComWindowsUpdateAgent : IWindowsUpdateAgent
                 var text = Convert.ToString(child, CultureInfo.InvariantCulture)?.Trim();
                 if (!string.IsNullOrWhiteSpace(text))
                 {
-                    return text ?? string.Empty;
+                    return text;
                 }
             }
             catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException)

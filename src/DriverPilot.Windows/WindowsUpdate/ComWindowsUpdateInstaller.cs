@@ -177,11 +177,10 @@ public sealed class ComWindowsUpdateInstaller : IWindowsUpdateInstaller
 
         dynamic result = installer.Install();
         (int ResultCode, int HResult, bool NeedsReboot) updateResult = ReadUpdateResult(result);
-        var resultCode = updateResult.ResultCode == 0 ? SafeInt32(result, "ResultCode") : updateResult.ResultCode;
 
         return new WindowsUpdateInstallResult
         {
-            ResultCode = resultCode,
+            ResultCode = updateResult.ResultCode == 0 ? SafeInt32(result, "ResultCode") : updateResult.ResultCode,
             HResult = updateResult.HResult == 0 ? SafeInt32(result, "HResult") : updateResult.HResult,
             NeedsReboot = SafeBoolean(result, "RebootRequired") || updateResult.NeedsReboot
         };
