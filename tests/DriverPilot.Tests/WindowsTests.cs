@@ -148,6 +148,14 @@ public sealed class WindowsTests
         await Assert.ThrowsAsync<ArgumentException>(() => client.AddDriverAsync("driver.exe", CancellationToken.None));
         var failure = await Assert.ThrowsAsync<PnpUtilException>(() => client.AddDriverAsync(Path.Combine(CreateTempDirectory(), "missing.inf"), CancellationToken.None));
         Assert.Equal(2, failure.Result.ExitCode);
+
+        var marker = Path.Combine(CreateTempDirectory(), "finished");
+        using var cancellation = new CancellationTokenSource();
+        var running = new ProcessRunner().RunAsync("sh", $"-c \"sleep 1; touch '{marker}'\"", cancellation.Token);
+        cancellation.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running);
+        await Task.Delay(2000);
+        Assert.False(File.Exists(marker));
     }
 
     [Fact]

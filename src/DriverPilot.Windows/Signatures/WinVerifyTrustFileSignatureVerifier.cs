@@ -63,6 +63,7 @@ public sealed class WinVerifyTrustFileSignatureVerifier : IFileSignatureVerifier
             Marshal.StructureToPtr(trustData, trustDataPointer, false);
 
             var status = WinVerifyTrust(IntPtr.Zero, WinTrustActionGenericVerifyV2, trustDataPointer);
+            trustData = Marshal.PtrToStructure<WinTrustData>(trustDataPointer);
             trustData.StateAction = WinTrustDataStateAction.Close;
             Marshal.StructureToPtr(trustData, trustDataPointer, true);
             _ = WinVerifyTrust(IntPtr.Zero, WinTrustActionGenericVerifyV2, trustDataPointer);
